@@ -70,6 +70,13 @@ namespace ValhallaMenuCompanion
 			// 3 becomes 2.2 and 0.5 becomes 0.8.
 			return Math.Max(0.8f, Math.Min(2.2f, value));
 		}
+
+		/// <summary>Runs the action on the value and hands the value on.</summary>
+		internal static T Let<T>(this T value, Action<T> action)
+		{
+			action(value);
+			return value;
+		}
 	}
 
 	/// <summary>

@@ -2,7 +2,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using LoadingSets;
 using System;
 using System.Collections.Generic;
 using System.Collections;
@@ -233,9 +232,9 @@ namespace ValhallaMenuCompanion
                 return menuMusicFiles[menuMusicSequential];
             }
             LoadDecksOnce();
-            ShuffleDeck deck;
+            LoadingSets.ShuffleDeck deck;
             if (!loadingDecks.TryGetValue("menu_music", out deck))
-                loadingDecks["menu_music"] = deck = new ShuffleDeck();
+                loadingDecks["menu_music"] = deck = new LoadingSets.ShuffleDeck();
             // The deck sees file names in the same order as menuMusicFiles, so the returned index
             // addresses menuMusicFiles directly.
             List<string> names = new List<string>(count);

@@ -22,11 +22,6 @@ namespace ValhallaMenuCompanion
 
 public sealed partial class Plugin : BaseUnityPlugin {
 
-    private readonly Dictionary<Graphic, bool> suppressedLogoGraphics = new Dictionary<Graphic, bool>();
-    private Color savedTitleImageColor = Color.white;
-    private Color savedTitleRawColor = Color.white;
-    private DateTime loadedLogoUtc = DateTime.MinValue;
-    private long loadedLogoLength = -1;
     private readonly Dictionary<Component, string> originalCharacterLabels = new Dictionary<Component, string>();
     private readonly Dictionary<Button, ButtonTextCache> buttonTextCache = new Dictionary<Button, ButtonTextCache>();
     private readonly Dictionary<Component, string> renderedSlotLabels = new Dictionary<Component, string>();
@@ -165,7 +160,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
             Logger.LogError("Server Rules: native SeneaL dialog provider unavailable; rules window and join cancelled.");
             return;
         }
-        ReloadRules(forceReload: true);
+        ReloadRules(force: true);
         if (!rulesAvailable) {
             ShowNativeNotice("SERVER RULES", "The server rules file is missing or empty. Please contact the server administrator.");
             return;
@@ -288,7 +283,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
         }
         // Both checks are needed. The key covers the rules text only when RulesRequired, so the
         // digest comparison catches text edits in every case.
-        ReloadRules(forceReload: true);
+        ReloadRules(force: true);
         string agreedKey = displayedAgreementKey;
         if (!rulesAvailable || string.IsNullOrEmpty(agreedKey) || !string.Equals(agreedKey, AcceptanceKey(), StringComparison.Ordinal) ||
             !string.Equals(displayedRulesDigest, HashRulesText(rulesText), StringComparison.Ordinal)) {
@@ -324,7 +319,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
         joinQueuedAfterRules = false;
         if (this == null || !isActiveAndEnabled || !pluginEnabled.Value) yield break;
         if (RulesRequired) {
-            ReloadRules(forceReload: true);
+            ReloadRules(force: true);
             if (!rulesAvailable) { ShowNativeNotice("SERVER RULES UNAVAILABLE", "The server rules file is missing or invalid. Connection cancelled."); yield break; }
         }
         // A settings change during the wait frame makes the stored acceptance belong to a

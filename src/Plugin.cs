@@ -142,8 +142,7 @@ namespace ValhallaMenuCompanion
         private static System.Reflection.FieldInfo firstSpawnField;
 
         // Shuffle memory for loading images.
-        private Dictionary<string, LoadingSets.ShuffleDeck> loadingDecks =
-            new Dictionary<string, LoadingSets.ShuffleDeck>();
+        private Dictionary<string, LoadingSets.ShuffleDeck> loadingDecks;
         private const string DeckFileName = "loading_shuffle.txt";
 
         private bool menuBound;
