@@ -33,6 +33,12 @@ namespace UnityEngine
             int i = (y * width + x) * 4;
             return new Color32(pixels[i], pixels[i + 1], pixels[i + 2], pixels[i + 3]);
         }
+        public void SetPixel(int x, int y, Color c)
+        {
+            int i = (y * width + x) * 4;
+            pixels[i] = (byte)(Mathf.Clamp01(c.r) * 255f + 0.5f); pixels[i + 1] = (byte)(Mathf.Clamp01(c.g) * 255f + 0.5f);
+            pixels[i + 2] = (byte)(Mathf.Clamp01(c.b) * 255f + 0.5f); pixels[i + 3] = (byte)(Mathf.Clamp01(c.a) * 255f + 0.5f);
+        }
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         public bool LoadImage(byte[] data) => ImageConversion.LoadImage(this, data);
