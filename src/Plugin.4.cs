@@ -136,6 +136,136 @@ namespace ValhallaMenuCompanion
             LogLoadingHierarchyOnce(hud);
         }
 
+        // Gives the bound Hud its own loading screen back and drops what the plugin added to it.
+        // Safe with nothing bound, which BindLoadingHud relies on before binding a new Hud.
+        private void RestoreLoadingScreen()
+        {
+            RestoreLoadingSprite();
+            // The vanilla tips go back into the game's own list object.
+            if (boundHud != null && boundHud.m_loadingTips != null && savedLoadingTips != null)
+            {
+                boundHud.m_loadingTips.Clear();
+                boundHud.m_loadingTips.AddRange(savedLoadingTips);
+            }
+            RestoreLoadingLogo();
+            ReleaseLoadingLogoSprite();
+            RestoreSpinner();
+            RestoreShading();
+            DestroyLoadingCaption();
+            if (teleportImage != null) Destroy(teleportImage.gameObject);
+            teleportImage = null;
+            teleportFitter = null;
+            // No image shows the plugin's picture any more, so it is freed as well.
+            ReleaseLoadingImage();
+            loadingCurrentList = null;
+            loadingDisplayTarget = null;
+            // Cleared, so the next bind saves the originals afresh.
+            boundHud = null;
+            boundLoadingImage = null;
+            savedLoadingSprite = null;
+            savedLoadingTips = null;
+        }
+
+        private void LogLoadingHierarchyOnce(Hud hud)
+        {
+            // Verbose diagnostics only, once per session: names the loading screen's graphics, so
+            // a changed layout (logo, shading layers) can be matched.
+            if (loadingHierarchyLogged || !verboseDiagnostics.Value || hud.m_loadingScreen == null) return;
+            loadingHierarchyLogged = true;
+            Graphic[] graphics = hud.m_loadingScreen.GetComponentsInChildren<Graphic>(true);
+            // At most 40 graphics are logged, so a large hierarchy does not flood the log.
+            for (int i = 0; i < graphics.Length && i < 40; i++)
+            {
+                Graphic graphic = graphics[i];
+                Image image = graphic as Image;
+                Transform parent = graphic.transform.parent;
+                Logger.LogInfo("Loading screen: graphic " + graphic.name + " (" + graphic.GetType().Name + ", parent=" + (parent != null ? parent.name : "none")
+                    + ", active=" + graphic.gameObject.activeInHierarchy + ", enabled=" + graphic.enabled
+                    + ", sprite=" + (image != null && image.sprite != null ? image.sprite.name : "n/a") + ").");
+            }
+        }
+
+        private void ReloadLoadingScreenFiles()
+        {
+            if (!loadingEnabled.Value) return;
+            try
+            {
+                // GetFileName keeps the folder inside dataFolder, as CaptionsPath does.
+                string folder = Path.Combine(dataFolder, Path.GetFileName(loadingImageFolder.Value ?? "loading_screens"));
+                Directory.CreateDirectory(folder);
+                string counts = string.Empty;
+                foreach (LoadingContext context in new[] { LoadingContext.Join, LoadingContext.Respawn, LoadingContext.Teleport })
+                {
+                    string sub = LoadingSets.FolderFor(context);
+                    counts += (counts.Length > 0 ? ", " : string.Empty) + sub + " " + RescanLoadingImages(Path.Combine(folder, sub), loadingContextImages[context]);
+                }
+                string report = "Loading screen: " + RescanLoadingImages(folder, loadingImageFiles) + " image(s) in " + folder + " (" + counts + ").";
+                // Logged only when the folder or a count changes, not on every scan.
+                if (report != lastLoadingFolderReport)
+                {
+                    lastLoadingFolderReport = report;
+                    Logger.LogInfo(report);
+                }
+            }
+            catch (Exception ex) { Logger.LogWarning("Loading screen: image folder scan failed: " + ex.Message); }
+            try
+            {
+                // Only the file name of the setting is used, so the tips file is always in dataFolder.
+                string path = Path.Combine(dataFolder, Path.GetFileName(loadingTipsFile.Value ?? "loading_tips.txt"));
+                if (!File.Exists(path))
+                {
+                    File.WriteAllText(path, LoadingTipsFile.Template);
+                    Logger.LogInfo("Loading screen: created a commented example tips file at " + path + ".");
+                }
+                FileInfo info = new FileInfo(path);
+                // Parsed again only when the path, write time or length differs from the last load.
+                // The stamp is recorded first, so a file that fails is not retried until it changes.
+                if (loadedTipsPath != path || loadedTipsUtc != info.LastWriteTimeUtc || loadedTipsLength != info.Length)
+                {
+                    loadedTipsPath = path; loadedTipsUtc = info.LastWriteTimeUtc; loadedTipsLength = info.Length;
+                    // 500 tips of 600 characters fit well within 512 KiB; a bigger file is not read.
+                    if (info.Length > 512 * 1024)
+                    {
+                        Logger.LogWarning("Loading screen: tips file exceeds 512 KiB; ignored.");
+                        customLoadingTips = new List<string>();
+                    }
+                    else
+                    {
+                        // Blank lines and # comments are skipped, as the template explains.
+                        customLoadingTips = LoadingTipsFile.Parse(File.ReadAllText(path));
+                        Logger.LogInfo("Loading screen: " + customLoadingTips.Count + " tip(s) loaded from " + Path.GetFileName(path) + ".");
+                    }
+                }
+            }
+            catch (Exception ex) { Logger.LogWarning("Loading screen: tips file read failed: " + ex.Message); }
+            ReloadCaptionsFile();
+        }
+
+        // Scans one folder (not its sub-folders) for images. The list is changed in place and only
+        // when the files differ, because the slideshow holds these very lists.
+        private int RescanLoadingImages(string folder, List<string> list)
+        {
+            List<string> found = new List<string>();
+            if (Directory.Exists(folder))
+            {
+                foreach (string path in Directory.GetFiles(folder))
+                {
+                    string extension = Path.GetExtension(path).ToLowerInvariant();
+                    // Files that failed to load this session stay out.
+                    if ((extension == ".png" || extension == ".jpg" || extension == ".jpeg") && !brokenLoadingImages.Contains(path)) found.Add(path);
+                }
+            }
+            // Ordinal, case-insensitive order is the file-name order Sequential promises, and lets
+            // SameFiles compare position by position.
+            found.Sort(StringComparer.OrdinalIgnoreCase);
+            if (!SameFiles(found, list))
+            {
+                list.Clear();
+                list.AddRange(found);
+            }
+            return found.Count;
+        }
+
         private void ApplyLoadingTips(Hud hud)
         {
             // Tips are always composed from the saved vanilla copy, so applying again on each
@@ -275,6 +405,31 @@ namespace ValhallaMenuCompanion
             loadingImagePath = path;
             Logger.LogInfo("Loading screen: showing " + Path.GetFileName(path) + " (" + texture.width + "x" + texture.height + ").");
             return true;
+        }
+
+        // The background gets Valheim's own sprite, aspect flag and layout back.
+        private void RestoreLoadingSprite()
+        {
+            if (boundLoadingImage == null) return;
+            boundLoadingImage.sprite = savedLoadingSprite;
+            boundLoadingImage.preserveAspect = savedLoadingPreserveAspect;
+            RestoreLoadingFitter();
+        }
+
+        private void ReleaseLoadingImage()
+        {
+            // Images still showing the plugin's sprite are pointed away from it first, so none
+            // shows a destroyed sprite.
+            if (loadingSprite != null)
+            {
+                if (boundLoadingImage != null && boundLoadingImage.sprite == loadingSprite) boundLoadingImage.sprite = savedLoadingSprite;
+                if (teleportImage != null && teleportImage.sprite == loadingSprite) teleportImage.sprite = null;
+                Destroy(loadingSprite);
+            }
+            if (loadingTexture != null) Destroy(loadingTexture);
+            loadingSprite = null;
+            loadingTexture = null;
+            loadingImagePath = null;
         }
 
         private void UpdateLoadingScreenRuntime()
@@ -420,6 +575,18 @@ namespace ValhallaMenuCompanion
             else RestoreLoadingFitter();
         }
 
+        private void RestoreLoadingFitter()
+        {
+            // A fitter the plugin added is removed; Valheim's own gets its mode and ratio back.
+            if (loadingFitter != null)
+            {
+                if (loadingFitterAdded) Destroy(loadingFitter);
+                else { loadingFitter.aspectMode = savedFitterMode; loadingFitter.aspectRatio = savedFitterRatio; }
+            }
+            loadingFitter = null;
+            loadingFitterAdded = false;
+        }
+
         private void ApplyLoadingExtras(Hud hud)
         {
             // Each option is tried on its own, so one failure does not stop the others.
@@ -557,6 +724,51 @@ namespace ValhallaMenuCompanion
             else spinnerGroup.alpha = 1f;
             spinnerGroup = null;
             spinnerGroupAdded = false;
+        }
+
+        private void ApplyShadingOption(Hud hud)
+        {
+            if (!loadingHideShading.Value) { RestoreShading(); return; }
+            // Valheim darkens the background through its colour. The original is saved only on
+            // the first change, so the plugin's white is never recorded as original.
+            if (boundLoadingImage != null)
+            {
+                if (!loadingImageColorChanged) { savedLoadingImageColor = boundLoadingImage.color; loadingImageColorChanged = true; }
+                boundLoadingImage.color = new Color(1f, 1f, 1f, savedLoadingImageColor.a);
+            }
+            if (hud.m_loadingScreen == null) return;
+            // Shading layers are images whose name says so. The background, the logo, the
+            // plugin's objects and anything under the tip, spinner or progress panels are kept.
+            string[] hints = { "shad", "vignette", "dark", "gradient", "overlay" };
+            Component[] keep = { hud.m_loadingTip, hud.m_loadingIndicator,
+                hud.m_loadingProgress != null ? hud.m_loadingProgress.transform : null,
+                hud.m_teleportingProgress != null ? hud.m_teleportingProgress.transform : null };
+            foreach (Graphic graphic in hud.m_loadingScreen.GetComponentsInChildren<Graphic>(true))
+            {
+                // Only enabled layers are taken, so restoring simply enables them again.
+                if (!(graphic is Image || graphic is RawImage) || !graphic.enabled || graphic == boundLoadingImage || graphic == loadingLogoImage
+                    || IsOurLoadingObject(graphic.transform) || hiddenShading.Contains(graphic)) continue;
+                string lower = graphic.name.ToLowerInvariant();
+                if (!Array.Exists(hints, h => lower.Contains(h)) || Array.Exists(keep, k => k != null && graphic.transform.IsChildOf(k.transform))) continue;
+                graphic.enabled = false;
+                hiddenShading.Add(graphic);
+            }
+            if (shadingLogged) return;
+            shadingLogged = true;
+            List<string> names = new List<string>();
+            foreach (Graphic graphic in hiddenShading) names.Add(graphic.name);
+            Logger.LogInfo("Loading screen: HideShading shows the image at full brightness and hides " + names.Count + " shading layer(s)"
+                + (names.Count > 0 ? ": " + string.Join(", ", names.ToArray()) : string.Empty) + ".");
+        }
+
+        private void RestoreShading()
+        {
+            // Layers destroyed with their Hud are skipped.
+            foreach (Graphic graphic in hiddenShading) if (graphic != null) graphic.enabled = true;
+            hiddenShading.Clear();
+            if (!loadingImageColorChanged) return;
+            if (boundLoadingImage != null) boundLoadingImage.color = savedLoadingImageColor;
+            loadingImageColorChanged = false;
         }
     }
 }

@@ -131,6 +131,26 @@ namespace ValhallaMenuCompanion
                     new AcceptableValueRange<int>(0, 200)));
         }
 
+        private void BindMenuAudioConfig()
+        {
+            // Off by default: it overrides the player's own volumes while the menu shows.
+            menuAudioEnabled = Config.Bind("MenuAudio", "Enabled", false,
+                "Play the main menu (and character screen) at the volumes below. Your own volume " +
+                "settings come back as soon as you leave the menu, and nothing is changed while " +
+                "Valheim's settings panel is open.");
+            menuMasterVolume = Config.Bind("MenuAudio", "MasterVolume", 100,
+                new ConfigDescription("Overall volume on the menu in percent.",
+                    new AcceptableValueRange<int>(0, 100)));
+            menuMusicLevel = Config.Bind("MenuAudio", "MusicVolume", 70,
+                new ConfigDescription("Music volume on the menu in percent ([MenuMusic] Volume " +
+                    "still scales your own songs on top of this).",
+                    new AcceptableValueRange<int>(0, 100)));
+            menuSfxVolume = Config.Bind("MenuAudio", "EffectsVolume", 50,
+                new ConfigDescription("Sound effects volume on the menu in percent (button clicks " +
+                    "and other menu sounds).",
+                    new AcceptableValueRange<int>(0, 100)));
+        }
+
         private bool MenuMusicOn { get { return pluginEnabled.Value && menuMusicEnabled.Value; } }
 
         private void ReloadMenuMusicFiles()
@@ -204,6 +224,16 @@ namespace ValhallaMenuCompanion
             }
             // Runs even after a failed scan, using whatever list is already loaded.
             PreloadNextSong();
+        }
+
+        private static bool SameFiles(List<string> a, List<string> b)
+        {
+            // Both lists are sorted the same way, so equal lists match position by position. The
+            // paths compare exactly, so a file renamed only in case counts as a change.
+            if (a.Count != b.Count) return false;
+            for (int i = 0; i < a.Count; i++)
+                if (!string.Equals(a[i], b[i], StringComparison.Ordinal)) return false;
+            return true;
         }
 
         private static AudioType MusicType(string path)

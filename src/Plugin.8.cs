@@ -124,6 +124,157 @@ public sealed partial class Plugin : BaseUnityPlugin
         internal static void Postfix(object __instance) { AfterSeneaLScan(__instance); }
     }
 
+    private static void AfterSeneaLScan(object view)
+    {
+        var p = Instance;
+        if (p == null || view == null || p.pluginEnabled == null) return;
+        // With the plugin off SeneaL's own rows stand as its scan built them.
+        if (!p.pluginEnabled.Value)
+        {
+            if (p.menuBound) Log("Main menu: plugin off; SeneaL UI's own rows are left as scanned.");
+            p.menuBound = false;
+            return;
+        }
+        try { p.ArrangeMenuRows(view); }
+        catch (Exception ex) { Warn("Main menu: could not arrange the SeneaL rows: " + ex.Message); }
+    }
+
+    private void ArrangeMenuRows(object view)
+    {
+        var entriesField = view.GetType().GetField("Entries");
+        var rows = entriesField == null ? null : entriesField.GetValue(view) as IList;
+        var rowType = rows == null ? null : rows.GetType().GetGenericArguments().FirstOrDefault();
+        var fields = rowType == null ? null
+            : new[] { "Source", "Text", "Tag", "Action", "Disabled" }.Select(n => rowType.GetField(n)).ToArray();
+        var draw = view.GetType().GetMethod("Draw", Type.EmptyTypes);
+        if (fields == null || fields.Any(f => f == null) || draw == null)
+        {
+            // Every later scan would fail the same way, so this is said once.
+            if (!menuArrayMismatchLogged)
+                Warn("Main menu: SeneaL UI's row model is not the expected one; its rows are left as they are.");
+            menuArrayMismatchLogged = true;
+            return;
+        }
+        Func<MenuEntry, string> describe = e => e.Text + (string.IsNullOrEmpty(e.Tag) ? "" : "/" + e.Tag);
+        var scanned = new List<MenuEntry>();
+        foreach (var row in rows)
+            scanned.Add(new MenuEntry
+            {
+                Source = fields[0].GetValue(row) as Button,
+                Text = fields[1].GetValue(row) as string,
+                Tag = fields[2].GetValue(row) as string,
+                Action = fields[3].GetValue(row) as Action,
+                Disabled = true.Equals(fields[4].GetValue(row))
+            });
+        // Logged in HiddenRows' own "Label/tag" form, so users can copy the names from the log.
+        if (!firstMenuModelInitialized)
+            Log("Main menu: SeneaL rows " + string.Join(", ", scanned.Select(describe)) + ".");
+        firstMenuModelInitialized = true;
+
+        Uri discordUrl = null, supportLink = null;
+        bool ownDiscord = discordEnabled.Value && ReleaseConfigValidation.TryGetHttpsUrl(discord.Value, out discordUrl);
+        if (discordEnabled.Value && !ownDiscord)
+            Warn("Main menu: Discord URL is not an https:// link; no Discord row added.");
+        bool ownSupport = supportEnabled.Value && ReleaseConfigValidation.TryGetHttpsUrl(supportUrl.Value, out supportLink);
+        if (supportEnabled.Value && !ownSupport)
+            Warn("Main menu: Support URL is not an https:// link; no support row added.");
+
+        var kept = new List<MenuEntry>();
+        var quit = new List<MenuEntry>();
+        int otherDiscord = 0;
+        foreach (var e in scanned)
+        {
+            string label = NormalizeCharacterProbeCaption(e.Text);
+            if (hideMenuLook.Value && label.Equals("Menu Look", StringComparison.OrdinalIgnoreCase))
+            {
+                if (!menuLookHideLogged) Log("Main menu: SeneaL UI's Menu Look row hidden (MainMenu.HideMenuLook).");
+                menuLookHideLogged = true;
+                continue;
+            }
+            if (ownDiscord && label.IndexOf("Discord", StringComparison.OrdinalIgnoreCase) >= 0)
+            {
+                otherDiscord++;
+                if (replaceOtherDiscordRows.Value) continue;
+            }
+            // Quit is held back so it stays the last row, after the plugin's own rows.
+            if (label.Equals("Quit", StringComparison.OrdinalIgnoreCase)) quit.Add(e);
+            else kept.Add(e);
+        }
+        if (otherDiscord > 0 && !discordDuplicateLogged)
+        {
+            discordDuplicateLogged = true;
+            Log("Main menu: " + otherDiscord + " Discord row(s) of other mods " + (replaceOtherDiscordRows.Value
+                ? "replaced by this plugin's." : "shown as well (Discord.ReplaceOtherDiscordRows hides them)."));
+        }
+
+        // Fixed order of the plugin's rows: Discord, Server Rules, Support, then Quit.
+        if (ownDiscord)
+            kept.Add(new MenuEntry { Text = "Discord", Action = () => Application.OpenURL(discordUrl.AbsoluteUri) });
+        if (RulesRowShown)
+            kept.Add(new MenuEntry { Text = "Server Rules", Action = ShowRulesForReading });
+        if (ownSupport)
+        {
+            string title = supportTitle.Value ?? "";
+            // A long caption does not fit a menu row; the row is still added as written.
+            if (title.Length > 24 && !supportOverflowLogged)
+            {
+                supportOverflowLogged = true;
+                Warn("Main menu: Support.ButtonText is long for a title-menu row and may be cut off.");
+            }
+            Action open = () => Application.OpenURL(supportLink.AbsoluteUri);
+            kept.Add(new MenuEntry
+            {
+                Text = title,
+                Action = () =>
+                {
+                    // Read on click, so a changed setting applies without a new scan.
+                    if (supportAskBeforeOpen.Value && SeneaL.API.Dialogs.HasProvider)
+                        SeneaL.API.Dialogs.Confirm(title, supportDescription.Value, open, null, "OPEN", "CANCEL");
+                    else open();
+                }
+            });
+        }
+        kept.AddRange(quit);
+
+        // HiddenRows is parsed again only when its text changes.
+        if (hiddenRowsParsed == null || hiddenRowsText != hiddenMenuRows.Value)
+        {
+            hiddenRowsText = hiddenMenuRows.Value;
+            hiddenRowsParsed = MenuRowFilter.Parse(hiddenRowsText);
+        }
+        var shown = new List<MenuEntry>();
+        var hidden = new List<string>();
+        foreach (var e in kept)
+        {
+            if (MenuRowFilter.Matches(hiddenRowsParsed, NormalizeCharacterProbeCaption(e.Text), e.Tag)) hidden.Add(describe(e));
+            else shown.Add(e);
+        }
+        // Said again only when the set of hidden rows changes, not on every scan.
+        string hiddenReport = string.Join(", ", hidden);
+        if (hiddenReport != (lastHiddenRowsLogged ?? ""))
+            Log("Main menu: hidden rows (MainMenu.HiddenRows): " + (hidden.Count == 0 ? "none" : hiddenReport) + ".");
+        lastHiddenRowsLogged = hiddenReport;
+
+        // New rows are built before Entries is touched, so a failure leaves SeneaL's rows in place.
+        var built = new List<object>();
+        foreach (var e in shown)
+        {
+            var row = Activator.CreateInstance(rowType);
+            fields[0].SetValue(row, e.Source);
+            fields[1].SetValue(row, e.Text);
+            fields[2].SetValue(row, e.Tag);
+            fields[3].SetValue(row, e.Action);
+            fields[4].SetValue(row, e.Disabled);
+            built.Add(row);
+        }
+        rows.Clear();
+        foreach (var row in built) rows.Add(row);
+        draw.Invoke(view, null);
+        if (!menuBound)
+            Log("Main menu: rows " + string.Join(", ", shown.Select(describe)) + ".");
+        menuBound = true;
+    }
+
     [HarmonyPatch(typeof(FejdStartup), "TryPlayIntroCinematic")]
     private static class StartupIntroPatch
     {
@@ -185,6 +336,48 @@ public sealed partial class Plugin : BaseUnityPlugin
         {
             return BeforeCinematicsPlay(__args, ref __result);
         }
+    }
+
+    private static bool SkipStartupCinematicOn
+    {
+        get
+        {
+            var p = Instance;
+            return p != null && p.pluginEnabled != null && p.pluginEnabled.Value
+                   && p.skipStartupCinematic != null && p.skipStartupCinematic.Value;
+        }
+    }
+
+    private static bool BeforeStartupCinematic(ref IEnumerator __result)
+    {
+        // With the setting or the plugin off the game plays its intro as before.
+        if (!SkipStartupCinematicOn) return true;
+        // An empty enumerator ends the game's coroutine on its first step, so the title screen
+        // carries on as if the intro had finished.
+        __result = Array.Empty<object>().GetEnumerator();
+        if (!Instance.startupIntroBlocked)
+        {
+            Instance.startupIntroBlocked = true;
+            Log("Startup cinematic: skipped the automatic intro (Startup.SkipStartupCinematic).");
+        }
+        return false;
+    }
+
+    private static bool BeforeCinematicsPlay(object[] __args, ref bool __result)
+    {
+        // Only the startup call passes the Intro cinematic with the intro flag set. The gallery
+        // passes false and in-world cinematics pass other values, so those always play.
+        if (!SkipStartupCinematicOn || __args == null || __args.Length != 2
+            || !(__args[0] is Enum) || __args[0].ToString() != "Intro"
+            || !(__args[1] is bool) || !(bool)__args[1])
+            return true;
+        __result = false;
+        if (!Instance.startupIntroBlocked)
+        {
+            Instance.startupIntroBlocked = true;
+            Log("Startup cinematic: intro-flag playback guard held back the automatic intro.");
+        }
+        return false;
     }
 
     [HarmonyPatch(typeof(FejdStartup), "ShowCharacterSelection")]
