@@ -16,8 +16,7 @@ internal static class ImageLoader
     internal static Texture2D TryLoad(string path, out string reason)
     {
         reason = null;
-        string extension = (Path.GetExtension(path) ?? string.Empty).ToLowerInvariant();
-        if (extension != ".png" && extension != ".jpg" && extension != ".jpeg")
+        if (!IsImageFile(path))
         {
             reason = "not a .png or .jpg file";
             return null;
@@ -55,6 +54,13 @@ internal static class ImageLoader
         }
         texture.name = Path.GetFileName(path);
         return texture;
+    }
+
+    // The files the settings promise to read: .png and .jpg/.jpeg, in any letter case.
+    internal static bool IsImageFile(string path)
+    {
+        string extension = (Path.GetExtension(path) ?? string.Empty).ToLowerInvariant();
+        return extension == ".png" || extension == ".jpg" || extension == ".jpeg";
     }
 
     internal static Sprite MakeSprite(Texture2D texture, string name)

@@ -250,9 +250,8 @@ namespace ValhallaMenuCompanion
             {
                 foreach (string path in Directory.GetFiles(folder))
                 {
-                    string extension = Path.GetExtension(path).ToLowerInvariant();
                     // Files that failed to load this session stay out.
-                    if ((extension == ".png" || extension == ".jpg" || extension == ".jpeg") && !brokenLoadingImages.Contains(path)) found.Add(path);
+                    if (ImageLoader.IsImageFile(path) && !brokenLoadingImages.Contains(path)) found.Add(path);
                 }
             }
             // Ordinal, case-insensitive order is the file-name order Sequential promises, and lets
