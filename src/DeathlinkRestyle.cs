@@ -205,8 +205,8 @@ namespace ValhallaMenuCompanion
         void Invisible(Image img)
         {
             if (img == null) return;
-            var c = img.color; var sp = img.sprite;
-            undo.Add(() => { if (img != null) { img.color = c; img.sprite = sp; } });
+            var c = img.color; var sp = img.sprite; bool ray = img.raycastTarget;
+            undo.Add(() => { if (img != null) { img.color = c; img.sprite = sp; img.raycastTarget = ray; } });
             img.color = new Color(c.r, c.g, c.b, 0f);
             img.raycastTarget = true;
         }
@@ -304,6 +304,20 @@ namespace ValhallaMenuCompanion
                 rt.anchorMin = aMin; rt.anchorMax = aMax; rt.pivot = pivot; rt.sizeDelta = size;
                 // localPosition is set last so its z comes back as well as x and y.
                 rt.anchoredPosition = pos; rt.localPosition = local;
+            });
+        }
+
+        /// <summary>Registers a restore of a graphic's rect, rotation, colour and, on an Image, sprite and type.</summary>
+        void RememberGraphic(Graphic g)
+        {
+            RememberRect(g.rectTransform);
+            var rot = g.rectTransform.localRotation; var c = g.color; var img = g as Image;
+            var sp = img != null ? img.sprite : null; var type = img != null ? img.type : Image.Type.Simple;
+            undo.Add(() =>
+            {
+                if (g == null) return;
+                g.rectTransform.localRotation = rot; g.color = c;
+                if (img != null) { img.sprite = sp; img.type = type; }
             });
         }
 
@@ -689,22 +703,31 @@ namespace ValhallaMenuCompanion
                 if (t.Find("VMC_DL_RowHit") != null) continue;
                 var toggle = t.GetComponentInChildren<Toggle>(true);
                 if (toggle == null) continue;
+                RememberRect((RectTransform)t);
                 ((RectTransform)t).sizeDelta = new Vector2(boxX, RowH);
                 var rowLayout = t.GetComponent<LayoutElement>();
-                if (rowLayout != null) { rowLayout.minHeight = RowH; rowLayout.preferredHeight = RowH; }
+                if (rowLayout != null)
+                {
+                    float minH = rowLayout.minHeight, prefH = rowLayout.preferredHeight;
+                    undo.Add(() => { if (rowLayout != null) { rowLayout.minHeight = minH; rowLayout.preferredHeight = prefH; } });
+                    rowLayout.minHeight = RowH; rowLayout.preferredHeight = RowH;
+                }
                 var box = (RectTransform)toggle.transform;
+                RememberRect(box);
                 box.anchorMin = box.anchorMax = box.pivot = new Vector2(0f, 0.5f);
                 box.anchoredPosition = new Vector2(boxLeft, 0f); box.sizeDelta = new Vector2(Box, Box);
                 if (toggle.targetGraphic != null)
                 {
+                    RememberGraphic(toggle.targetGraphic);
                     Fit(toggle.targetGraphic.rectTransform, toggle.transform, 0f);
                     var img = toggle.targetGraphic as Image;
                     var sp = img != null ? Sliced("SlotEmpty", 32) : null;
                     if (sp != null) { img.sprite = sp; img.type = Image.Type.Sliced; img.color = Color.white; }
                 }
-                toggle.transition = Selectable.Transition.None;
+                NoTransition(toggle);
                 if (toggle.graphic != null)
                 {
+                    RememberGraphic(toggle.graphic);
                     Fit(toggle.graphic.rectTransform, toggle.targetGraphic != null ? toggle.targetGraphic.transform : toggle.transform, 7f);
                     toggle.graphic.color = brass;
                     var img = toggle.graphic as Image;
@@ -716,6 +739,9 @@ namespace ValhallaMenuCompanion
                 if (row.Name != null)
                 {
                     var nr = row.Name.rectTransform;
+                    RememberRect(nr);
+                    var nameAlign = row.Name.alignment; var name = row.Name;
+                    undo.Add(() => { if (name != null) name.alignment = nameAlign; });
                     nr.anchorMin = nr.anchorMax = nr.pivot = new Vector2(0f, 0.5f);
                     // The name starts right of the box and gap (30 + 30 + 14 = 74) and fills the
                     // row to 4 px short of boxX (146 px wide).

@@ -47,6 +47,17 @@ public class DeathlinkTests
         Assert.Same(panel, Static<Component>("DeathPenaltyDescription").transform.parent);
         Assert.Contains("text: Combat Modifiers\n  text: +25% damage taken", shown.Replace("\r", ""));
         Assert.Contains("button: Select", shown);
+        // The rows and their check boxes too: size, place, look and transition.
+        Transform hardcore = content.Find("Choice Hardcore");
+        Toggle toggle = hardcore.GetComponentInChildren<Toggle>();
+        Assert.Equal(new Vector2(200f, 36f), ((RectTransform)hardcore).sizeDelta);
+        Assert.Equal(36f, hardcore.GetComponent<LayoutElement>().preferredHeight);
+        Assert.Equal(new Vector2(-80f, 0f), ((RectTransform)toggle.transform).anchoredPosition);
+        Assert.Equal(Selectable.Transition.ColorTint, toggle.transition);
+        Assert.Null(((Image)toggle.targetGraphic).sprite);
+        Assert.Equal(new Color(0.3f, 0.9f, 0.3f), toggle.graphic.color);
+        Assert.Equal(new Vector2(18f, 18f), toggle.graphic.rectTransform.sizeDelta);
+        Assert.Equal(new Vector2(150f, 36f), ((RectTransform)hardcore.Find("ChoiceName")).sizeDelta);
     }
 
     private static int CountOf(string text, string part) => text.Split('\n').Count(l => l.Contains(part));
