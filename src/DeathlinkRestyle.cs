@@ -740,8 +740,7 @@ namespace ValhallaMenuCompanion
                 {
                     var nr = row.Name.rectTransform;
                     RememberRect(nr);
-                    var nameAlign = row.Name.alignment; var name = row.Name;
-                    undo.Add(() => { if (name != null) name.alignment = nameAlign; });
+                    row.NameAlign = row.Name.alignment;
                     nr.anchorMin = nr.anchorMax = nr.pivot = new Vector2(0f, 0.5f);
                     // The name starts right of the box and gap (30 + 30 + 14 = 74) and fills the
                     // row to 4 px short of boxX (146 px wide).
@@ -750,8 +749,8 @@ namespace ValhallaMenuCompanion
                     row.Name.alignment = TextAnchor.MiddleLeft;
                     row.NameColor = row.Name.color; row.NameSize = row.Name.fontSize; row.NameRaycast = row.Name.raycastTarget;
                     row.Name.fontSize = Mathf.RoundToInt(15f * scale);
-                    // Row names restore their colour, size and raycast from these saved values in
-                    // Restore.
+                    // Row names restore their alignment, colour, size and raycast from these saved
+                    // values in Restore.
                     row.Name.raycastTarget = false;
                 }
                 var hit = NewRect("VMC_DL_RowHit", t);
@@ -835,8 +834,8 @@ namespace ValhallaMenuCompanion
 
         /// <summary>
         /// Puts the window back the way Deathlink built it and deletes every game object this
-        /// added: row names get their colour, size and raycast back, and every recorded change is
-        /// replayed last-added-first.
+        /// added: row names get their alignment, colour, size and raycast back, and every recorded
+        /// change is replayed last-added-first.
         /// </summary>
         internal void Restore()
         {
@@ -844,7 +843,7 @@ namespace ValhallaMenuCompanion
             if (panel == null && undo.Count == 0 && created.Count == 0) return;
             foreach (var r in rows)
             {
-                if (r.Name != null) { r.Name.color = r.NameColor; r.Name.fontSize = r.NameSize; r.Name.raycastTarget = r.NameRaycast; }
+                if (r.Name != null) { r.Name.alignment = r.NameAlign; r.Name.color = r.NameColor; r.Name.fontSize = r.NameSize; r.Name.raycastTarget = r.NameRaycast; }
             }
             rows.Clear();
             // Replayed newest first, so a reparented rect returns to its parent before that
@@ -885,6 +884,7 @@ namespace ValhallaMenuCompanion
             internal Toggle Toggle;
             internal Text Name;
             internal GameObject Hit;
+            internal TextAnchor NameAlign;
             internal Color NameColor;
             /// <summary>
             /// An int because a legacy Text font size is an int, hence RoundToInt above.
