@@ -5,7 +5,7 @@ using UnityEngine.UI;
 
 namespace ValhallaMenuCompanion
 {
-	/// <summary>Pure helpers for the Deathlink echo (no Unity objects).</summary>
+	/// <summary>Pure helpers for the Deathlink window (no Unity objects).</summary>
 	internal static class DeathlinkText
 	{
 		/// <summary>
