@@ -561,15 +561,15 @@ namespace ValhallaMenuCompanion
                 if(!TryFindRulesActionTop(dialogRoot,out actionTopWorldY))return false;
                 Vector3[] textCorners=new Vector3[4];
                 textAreaBeforeConvergence.GetWorldCorners(textCorners);
-                float contentLocalHeight=Mathf.Max(0.0001f,
+                float textAreaWorldScaleY=Mathf.Max(0.0001f,
                     Mathf.Abs(textAreaBeforeConvergence.lossyScale.y));
-                float dialogLocalScale=Mathf.Max(0.0001f,Mathf.Abs(dialogRoot.lossyScale.y));
+                float dialogWorldScaleY=Mathf.Max(0.0001f,Mathf.Abs(dialogRoot.lossyScale.y));
                 // Gap between the bottom of the measured text and the top of the action buttons,
                 // in dialog units: the text area's top-left world corner, minus the content height
                 // in world units, minus the button top, all divided by the dialog's world Y scale.
                 // Positive means empty space; negative means the text runs under the buttons.
-                float gapBeforeConvergence=(textCorners[1].y-measuredContentHeight*contentLocalHeight
-                    -actionTopWorldY)/dialogLocalScale;
+                float gapBeforeConvergence=(textCorners[1].y-measuredContentHeight*textAreaWorldScaleY
+                    -actionTopWorldY)/dialogWorldScaleY;
                 // A non-finite gap, or one beyond three times the maximum height, is treated as a
                 // bad measurement.
                 if(float.IsNaN(gapBeforeConvergence)||float.IsInfinity(gapBeforeConvergence)||
@@ -665,9 +665,8 @@ namespace ValhallaMenuCompanion
             {
                 TMP_Text component=texts[i];
                 if(component==null||!IsNativeRulesActionLabel(component.text))continue;
-                RectTransform rect=component.rectTransform;
                 Vector3[] corners=new Vector3[4];
-                rect.GetWorldCorners(corners);
+                component.rectTransform.GetWorldCorners(corners);
                 actionTopWorldY=Mathf.Max(actionTopWorldY,corners[1].y);
             }
             if(float.IsNegativeInfinity(actionTopWorldY))

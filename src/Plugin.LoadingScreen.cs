@@ -89,14 +89,14 @@ namespace ValhallaMenuCompanion
         private LoadingContext CurrentSpawnContext()
         {
             // If the field is unknown or cannot be read, the spawn counts as the first one.
-            bool FirstSpawn = true;
+            bool firstSpawn = true;
             try
             {
                 if (firstSpawnField != null && Game.instance != null)
-                    FirstSpawn = (bool)firstSpawnField.GetValue(Game.instance);
+                    firstSpawn = (bool)firstSpawnField.GetValue(Game.instance);
             }
-            catch { FirstSpawn = true; }
-            return LoadingSets.ContextForSpawn(FirstSpawn);
+            catch { firstSpawn = true; }
+            return LoadingSets.ContextForSpawn(firstSpawn);
         }
 
         private void ApplyLoadingScreen(Hud hud)
@@ -609,8 +609,8 @@ namespace ValhallaMenuCompanion
                 // The background image and the plugin's own objects are skipped. The first image
                 // whose object or sprite name contains "logo" (any case) is taken.
                 if (image == null || image == boundLoadingImage || IsOurLoadingObject(image.transform)) continue;
-                string sprite = image.sprite != null ? image.sprite.name : string.Empty;
-                if (image.name.IndexOf("logo", StringComparison.OrdinalIgnoreCase) >= 0 || sprite.IndexOf("logo", StringComparison.OrdinalIgnoreCase) >= 0)
+                string spriteName = image.sprite != null ? image.sprite.name : string.Empty;
+                if (image.name.IndexOf("logo", StringComparison.OrdinalIgnoreCase) >= 0 || spriteName.IndexOf("logo", StringComparison.OrdinalIgnoreCase) >= 0)
                 { loadingLogoImage = image; break; }
             }
             Logger.LogInfo("Loading screen: logo image " + (loadingLogoImage == null ? "not found" : "'" + loadingLogoImage.name + "' (sprite " + (loadingLogoImage.sprite != null ? loadingLogoImage.sprite.name : "none") + ")") + ".");

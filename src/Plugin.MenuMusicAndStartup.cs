@@ -177,14 +177,14 @@ namespace ValhallaMenuCompanion
                     menuMusicFiles.Clear();
                     menuMusicFiles.AddRange(found);
                     // Starting from -1 makes the next sequential pick return index 0.
-                    menuMusicSequential = -1;
+                    menuMusicSequentialIndex = -1;
                 }
                 // The song count is logged only when the folder or the count changes, not on every
                 // scan.
-                string entry = folder + "|" + found.Count;
-                if (entry != lastMusicFolderReport)
+                string report = folder + "|" + found.Count;
+                if (report != lastMusicFolderReport)
                 {
-                    lastMusicFolderReport = entry;
+                    lastMusicFolderReport = report;
                     Logger.LogInfo("Menu music: " + found.Count + " song(s) in " + folder + ".");
                 }
 
@@ -258,8 +258,8 @@ namespace ValhallaMenuCompanion
             if (menuMusicOrder.Value == ImageOrderMode.Sequential)
             {
                 // With 3 songs, successive picks return 0, 1, 2, 0, and so on.
-                menuMusicSequential = (menuMusicSequential + 1) % count;
-                return menuMusicFiles[menuMusicSequential];
+                menuMusicSequentialIndex = (menuMusicSequentialIndex + 1) % count;
+                return menuMusicFiles[menuMusicSequentialIndex];
             }
             LoadDecksOnce();
             LoadingSets.ShuffleDeck deck;
@@ -776,7 +776,7 @@ namespace ValhallaMenuCompanion
 
             rulesFeatureEnabled = Config.Bind("Rules", "Enabled", false,
                 "Server rules feature. On: a Server Rules row on the title menu (ShowViewRulesButton) and, with QuickConnect, an agreement before the first join (RequireAcceptance). Off: no rules anywhere.");
-            rulesEnabled = Config.Bind("Rules", "RequireAcceptance", true,
+            rulesRequireAcceptance = Config.Bind("Rules", "RequireAcceptance", true,
                 "With Rules and QuickConnect on: players must agree to the rules before the first join (again after the rules change).");
             showRulesButton = Config.Bind("Rules", "ShowViewRulesButton", true,
                 "With Rules on: add a Server Rules row to the title menu.");
@@ -794,7 +794,7 @@ namespace ValhallaMenuCompanion
         /// The null checks let these return false if they are read before the config is bound.
         /// </summary>
         private bool RulesFeatureOn => rulesFeatureEnabled != null && rulesFeatureEnabled.Value;
-        private bool RulesRequired => RulesFeatureOn && rulesEnabled.Value;
+        private bool RulesRequired => RulesFeatureOn && rulesRequireAcceptance.Value;
         private bool RulesRowShown => RulesFeatureOn && showRulesButton.Value;
         private bool QuickConnectOn => quickConnectEnabled != null && quickConnectEnabled.Value;
 

@@ -49,7 +49,7 @@ public sealed partial class Plugin : BaseUnityPlugin {
     private Dictionary<string, float> menuMusicStarts = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
     private DateTime loadedMusicTimesUtc = DateTime.MinValue;
     private long loadedMusicTimesLength = -1;
-    private int menuMusicSequential = -1;
+    private int menuMusicSequentialIndex = -1;
     private readonly HashSet<string> brokenMusicFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     private int rulesSizingPage = -1;
     private readonly List<string> rulesPages = new List<string>();
@@ -87,8 +87,8 @@ public sealed partial class Plugin : BaseUnityPlugin {
         textRect.GetWorldCorners(originalCorners);
         var parent = textRect.parent;
         if (parent == null) return false;
-        float parentX = Mathf.Max(0.0001f, Mathf.Abs(parent.lossyScale.x));
-        float parentY = Mathf.Max(0.0001f, Mathf.Abs(parent.lossyScale.y));
+        float parentScaleX = Mathf.Max(0.0001f, Mathf.Abs(parent.lossyScale.x));
+        float parentScaleY = Mathf.Max(0.0001f, Mathf.Abs(parent.lossyScale.y));
         float rootWidth = Mathf.Abs(rootCorners[2].x - rootCorners[0].x);
         float rootHeight = Mathf.Abs(rootCorners[2].y - rootCorners[0].y);
         float rightBoundaryX = rootCorners[2].x - rootWidth * 0.045f;
@@ -101,8 +101,8 @@ public sealed partial class Plugin : BaseUnityPlugin {
         float worldHeight = originalCorners[1].y - actionTop;
         // World size is converted to parent-local units. For example, 300 world units under a
         // parent scale of 1.5 become 200.
-        float width = worldWidth / parentX;
-        float height = worldHeight / parentY;
+        float width = worldWidth / parentScaleX;
+        float height = worldHeight / parentScaleY;
         if (width < 1f || height < 1f) return false;
 
         // The fitter would otherwise overwrite the explicit size on its next layout pass.

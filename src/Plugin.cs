@@ -198,7 +198,7 @@ namespace ValhallaMenuCompanion
         private static AccessTools.FieldRef<MusicMan, AudioSource> musicSourceRef;
         private static bool musicSourceResolved;
 
-        private ConfigEntry<bool> pluginEnabled, logoEnabled, rulesEnabled, showRulesButton;
+        private ConfigEntry<bool> pluginEnabled, logoEnabled, rulesRequireAcceptance, showRulesButton;
         private ConfigEntry<bool> skipStartupCinematic, hideMenuLook;
         private ConfigEntry<bool> discordEnabled, replaceOtherDiscordRows;
         private ConfigEntry<bool> supportEnabled, supportAskBeforeOpen;
