@@ -39,25 +39,25 @@ namespace ValhallaMenuCompanion
                 // at most once per second.
                 nextSlotLabelProbe = Time.unscaledTime + (characterRefreshPending ? 0.015f : 1.0f);
 
-                var bands = new List<Tuple<Component,float,string>>();
+                var texts = new List<Tuple<Component,float,string>>();
                 foreach (var t in UnityEngine.Object.FindObjectsByType<TMPro.TMP_Text>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
                     if (t != null && t.gameObject.activeInHierarchy && IsCharacterProbeText(t.text))
-                        bands.Add(Tuple.Create<Component,float,string>(t, t.transform.position.y, (t.text ?? "").Trim()));
+                        texts.Add(Tuple.Create<Component,float,string>(t, t.transform.position.y, (t.text ?? "").Trim()));
                 foreach (var t in UnityEngine.Object.FindObjectsByType<Text>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
                     if (t != null && t.gameObject.activeInHierarchy && IsCharacterProbeText(t.text))
-                        bands.Add(Tuple.Create<Component,float,string>(t, t.transform.position.y, (t.text ?? "").Trim()));
-                // Sorted by descending y, so bands run from the top of the screen downward.
-                bands.Sort((a,b) => b.Item2.CompareTo(a.Item2));
+                        texts.Add(Tuple.Create<Component,float,string>(t, t.transform.position.y, (t.text ?? "").Trim()));
+                // Sorted by descending y, so texts run from the top of the screen downward.
+                texts.Sort((a,b) => b.Item2.CompareTo(a.Item2));
 
-                var grouped = new List<List<Tuple<Component,float,string>>>();
-                foreach (var item in bands)
+                var bands = new List<List<Tuple<Component,float,string>>>();
+                foreach (var item in texts)
                 {
                     // A text joins the last band if it is within 13 units of that band's first
                     // item, not its latest one. For example, 500 and 490 share a band, but 480
                     // starts a new one because it is 20 away from 500.
-                    if (grouped.Count == 0 || Mathf.Abs(grouped[grouped.Count-1][0].Item2-item.Item2)>13f)
-                        grouped.Add(new List<Tuple<Component,float,string>>());
-                    grouped[grouped.Count-1].Add(item);
+                    if (bands.Count == 0 || Mathf.Abs(bands[bands.Count-1][0].Item2-item.Item2)>13f)
+                        bands.Add(new List<Tuple<Component,float,string>>());
+                    bands[bands.Count-1].Add(item);
                 }
 
                 var selected = new List<int>();
@@ -70,9 +70,9 @@ namespace ValhallaMenuCompanion
                     for (int i=0;i<6;i++)
                     {
                         int pick=-1; float best=24f;
-                        for (int j=0;j<grouped.Count;j++) if (!used.Contains(j))
+                        for (int j=0;j<bands.Count;j++) if (!used.Contains(j))
                         {
-                            float d=Mathf.Abs(grouped[j][0].Item2-stableCharacterCenters[i]);
+                            float d=Mathf.Abs(bands[j][0].Item2-stableCharacterCenters[i]);
                             if (d<best){pick=j;best=d;}
                         }
                         if (pick<0){selected.Clear();break;}
@@ -83,13 +83,13 @@ namespace ValhallaMenuCompanion
                 {
                     selected.Clear();
                     // Discovery: find START and use the contiguous stack below it.
-                    for (int i=0;i+6<=grouped.Count;i++)
+                    for (int i=0;i+6<=bands.Count;i++)
                     {
                         bool hasStart=false;
-                        foreach (var item in grouped[i]) { var caption=NormalizeCharacterProbeCaption(item.Item3); if(caption.Equals("START",StringComparison.OrdinalIgnoreCase)||caption.Equals((buttonTitle.Value??string.Empty).Trim(),StringComparison.OrdinalIgnoreCase)){hasStart=true;break;} }
+                        foreach (var item in bands[i]) { var caption=NormalizeCharacterProbeCaption(item.Item3); if(caption.Equals("START",StringComparison.OrdinalIgnoreCase)||caption.Equals((buttonTitle.Value??string.Empty).Trim(),StringComparison.OrdinalIgnoreCase)){hasStart=true;break;} }
                         if (!hasStart) continue;
                         bool good=true;
-                        for (int k=1;k<6;k++){float gap=grouped[i+k-1][0].Item2-grouped[i+k][0].Item2;if(gap<18f||gap>120f){good=false;break;}}
+                        for (int k=1;k<6;k++){float gap=bands[i+k-1][0].Item2-bands[i+k][0].Item2;if(gap<18f||gap>120f){good=false;break;}}
                         if (!good) continue;
                         for (int k=0;k<6;k++) selected.Add(i+k);
                         break;
@@ -103,11 +103,11 @@ namespace ValhallaMenuCompanion
                     var newMap=new Dictionary<Component,string>();
                     for (int i=0;i<6;i++)
                     {
-                        float y=grouped[selected[i]][0].Item2;
+                        float y=bands[selected[i]][0].Item2;
                         // These centers let later calls match rows without needing START to be
                         // visible, since that caption is replaced after the first pass.
                         stableCharacterCenters[i]=y;
-                        foreach (var item in grouped[selected[i]]) newMap[item.Item1]=roles[i];
+                        foreach (var item in bands[selected[i]]) newMap[item.Item1]=roles[i];
                     }
                     hasStableCharacterCenters=true;
                     // The map is replaced wholesale, and only when all six rows are confirmed. A
@@ -133,7 +133,7 @@ namespace ValhallaMenuCompanion
                 // Diagnostics cover only the first three refreshes. The counter resets each time
                 // the selection screen is shown.
                 if (verboseDiagnostics.Value && slotProbeCount < 3)
-                { slotProbeCount++; Logger.LogInfo("CHAR refresh #" + slotProbeCount + ": bands=" + grouped.Count + ", slots=" + selected.Count + ", stable=" + hasStableCharacterCenters + ", map=" + renderedSlotLabels.Count); }
+                { slotProbeCount++; Logger.LogInfo("CHAR refresh #" + slotProbeCount + ": bands=" + bands.Count + ", slots=" + selected.Count + ", stable=" + hasStableCharacterCenters + ", map=" + renderedSlotLabels.Count); }
             }
             private void ApplyMappedCharacterLabels()
             {
@@ -275,13 +275,11 @@ namespace ValhallaMenuCompanion
             { string value=NormalizeCharacterProbeCaption(raw); return value.Equals("START",StringComparison.OrdinalIgnoreCase)||(!string.IsNullOrWhiteSpace(buttonTitle.Value)&&value.Equals(buttonTitle.Value.Trim(),StringComparison.OrdinalIgnoreCase))||value.Equals("ENTER VALHALLA",StringComparison.OrdinalIgnoreCase)||value.Equals("PLAY LOCAL",StringComparison.OrdinalIgnoreCase)||value.Equals("NEW",StringComparison.OrdinalIgnoreCase)||value.Equals("REMOVE",StringComparison.OrdinalIgnoreCase)||value.Equals("MANAGE SAVES",StringComparison.OrdinalIgnoreCase)||value.Equals("BACK",StringComparison.OrdinalIgnoreCase); }
             private static string DescribeVisibleLabel(Transform tf, string content)
             {
-                RectTransform rt = tf as RectTransform;
                 Button owner=tf.GetComponentInParent<Button>();
                 string path=tf.name; Transform p=tf.parent; int depth=0;
                 // The path includes at most five ancestors.
                 while (p!=null && depth++<5){path=p.name+"/"+path;p=p.parent;}
-                string position=rt==null?tf.position.ToString():rt.position.ToString();
-                return "'"+content+"' path="+path+" owner="+(owner==null?"none":owner.name)+" pos="+position;
+                return "'"+content+"' path="+path+" owner="+(owner==null?"none":owner.name)+" pos="+tf.position.ToString();
             }
             private void LogLayoutSnapshot()
             {
