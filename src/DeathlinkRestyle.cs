@@ -335,7 +335,7 @@ namespace ValhallaMenuCompanion
         {
             var bar = NewChild("VMC_DL_TitleBar", parent);
             // With W = 1180 the bar is 980 px wide, centred 44 px below the top edge.
-            Place(bar, 0f, y, W - 80f - NameW, 32f);
+            Place(bar, 0f, y, W - 200f, 32f);
             var hl = bar.gameObject.AddComponent<HorizontalLayoutGroup>();
             hl.childAlignment = TextAnchor.MiddleCenter; hl.spacing = 16f;
             hl.childControlWidth = hl.childControlHeight = true; hl.childForceExpandWidth = hl.childForceExpandHeight = false;
@@ -399,11 +399,11 @@ namespace ValhallaMenuCompanion
         /// </summary>
         internal void Apply(float textScale)
         {
-            var handler = fPanel.GetValue(null) as GameObject;
-            if (handler == null) return;
+            var panelObject = fPanel.GetValue(null) as GameObject;
+            if (panelObject == null) return;
             // A new panel object means Deathlink rebuilt its window. The old restyle is undone
             // before restyling the new one.
-            if (panel != null && panel != handler) Restore();
+            if (panel != null && panel != panelObject) Restore();
             if (panel == null)
             {
                 // A failed theme lookup is remembered, so a missing theme keeps the window
@@ -414,7 +414,7 @@ namespace ValhallaMenuCompanion
                 scale = textScale;
                 // When Build bails out because the window is incomplete, panel stays null and the
                 // next Apply tries again.
-                Build(handler);
+                Build(panelObject);
             }
             StyleRows();
         }
@@ -433,14 +433,14 @@ namespace ValhallaMenuCompanion
             }
             // The penalty label's font is the fallback for any SeneaL style without a font.
             panel = target; fallbackFont = penalty.font;
-            var handlerT = panel.transform; var rt = (RectTransform)handlerT;
+            var panelTransform = panel.transform; var rt = (RectTransform)panelTransform;
             var appCanvas = panel.GetComponentInParent<Canvas>();
             // The window is sized to the root canvas.
             var safe = appCanvas != null ? ((RectTransform)appCanvas.rootCanvas.transform).rect : new Rect(0, 0, 1920, 1080);
             // Example: a 1080-high canvas gives H = 1020, and a 1920-wide one gives W = 1800,
             // clamped to 1180.
             H = Mathf.Clamp(safe.height - 60f, 760f, 1120f);
-            W = Mathf.Clamp(safe.width - NameW, 1000f, 1180f);
+            W = Mathf.Clamp(safe.width - 120f, 1000f, 1180f);
             RememberRect(rt);
             rt.anchoredPosition = Vector2.zero; rt.sizeDelta = new Vector2(W, H);
             Hide(panel.GetComponent<Image>());
@@ -452,18 +452,18 @@ namespace ValhallaMenuCompanion
             Backing(rt);
 
             // The list column is the ancestor of the choices content directly under the panel.
-            var column = (content.transform);
-            while (column.parent != null && column.parent != handlerT) column = column.parent;
+            var column = content.transform;
+            while (column.parent != null && column.parent != panelTransform) column = column.parent;
             Text headerTitle = null, headerSubtitle = null;
             Button closeBtn = null, selectBtn = null;
             var labels = new Dictionary<string, Text>(StringComparer.OrdinalIgnoreCase);
-            var restored = new HashSet<GameObject>();
-            foreach (var c in modifierBars) restored.Add(c.gameObject);
-            foreach (Transform child in handlerT)
+            var modifierBarObjects = new HashSet<GameObject>();
+            foreach (var c in modifierBars) modifierBarObjects.Add(c.gameObject);
+            foreach (Transform child in panelTransform)
             {
                 // The list column and the modifier bars are handled separately below. Only the
                 // remaining direct children are sorted into buttons, header texts and headings.
-                if (child == column || restored.Contains(child.gameObject)) continue;
+                if (child == column || modifierBarObjects.Contains(child.gameObject)) continue;
                 var b = child.GetComponent<Button>();
                 // Buttons are told apart only by side: the one right of centre becomes CLOSE and
                 // any other becomes SELECT. If there are several on one side, the last one wins.
@@ -478,18 +478,18 @@ namespace ValhallaMenuCompanion
             float top = H / 2f;
             // Centre of the list column. With W = 1180 this is -590 + 40 + 120 = -430, so the 240
             // px column spans -550 to -310.
-            float leftX = -W / 2f + Margin + NameW;
-            if (headerTitle != null) { Hide(headerTitle); TitleBar(handlerT, headerTitle.text, top - 44f); }
+            float leftX = -W / 2f + Margin + LeftW / 2f;
+            if (headerTitle != null) { Hide(headerTitle); TitleBar(panelTransform, headerTitle.text, top - 44f); }
             if (headerSubtitle != null)
             {
                 Hide(headerSubtitle);
-                Label(handlerT, "VMC_DL_Subtitle", headerSubtitle.text, "PanelDesc", 14f,
+                Label(panelTransform, "VMC_DL_Subtitle", headerSubtitle.text, "PanelDesc", 14f,
                       new Color(1f, 1f, 1f, 0.8f), TextAlignmentOptions.Center)
                     .rectTransform.Let(r => Place(r, 0f, top - 86f, W - 200f, 30f));
             }
             var dim = StyleColor("CardLabel", new Color(0.69f, 0.57f, 0.31f));
             // A 25% alpha of the CardLabel colour, 112 px below the top, spanning W - 80.
-            Rule(handlerT, "VMC_DL_Divider", 0f, top - 112f, W - 80f, new Color(dim.r, dim.g, dim.b, 0.25f));
+            Rule(panelTransform, "VMC_DL_Divider", 0f, top - 112f, W - 80f, new Color(dim.r, dim.g, dim.b, 0.25f));
 
             rowColor = StyleColor("PanelDesc", Color.white);
             rowColorOn = StyleColor("Heading", rowColorOn);
@@ -501,20 +501,20 @@ namespace ValhallaMenuCompanion
                 RememberRect(rect);
                 // A 40 px square at the right end of the title bar's row (y = top - 44), 50 px in
                 // from the right edge.
-                Place(rect, W / 2f - Margin - 10f, top - 44f, Margin, Margin);
+                Place(rect, W / 2f - Margin - 10f, top - 44f, 40f, 40f);
                 Invisible(closeBtn.GetComponent<Image>());
                 // The painted plate replaces the button's look, so colour transitions are turned
                 // off and do not tint it.
                 NoTransition(closeBtn);
                 Plate(rect, "Pill", 40, false);
-                var arrow = closeBtn.GetComponentInChildren<Text>(true);
-                if (arrow != null) Hide(arrow);
+                var caption = closeBtn.GetComponentInChildren<Text>(true);
+                if (caption != null) Hide(caption);
                 Label(rect, "VMC_DL_CloseCaption", "X", "CardTitle", 14f, Color.white, TextAlignmentOptions.Center)
                     .rectTransform.Let(r => { r.anchorMin = Vector2.zero; r.anchorMax = Vector2.one; r.offsetMin = r.offsetMax = Vector2.zero; });
             }
 
             // Playstyle list: a heading over Deathlink's list column, painted as an inner plate.
-            Label(handlerT, "VMC_DL_ListHeading", "Playstyle", "CardLabel", 11f, dim, TextAlignmentOptions.Center)
+            Label(panelTransform, "VMC_DL_ListHeading", "Playstyle", "CardLabel", 11f, dim, TextAlignmentOptions.Center)
                 .rectTransform.Let(r => Place(r, leftX, top - 140f, LeftW, 24f));
 
             var lr = (RectTransform)column;
@@ -530,16 +530,16 @@ namespace ValhallaMenuCompanion
             Plate(lr, "PanelInner", 48, false);
 
             rowsParent = content.transform;
-            var concr = (RectTransform)content.transform;
-            RememberRect(concr);
-            concr.anchorMin = new Vector2(0f, concr.anchorMin.y); concr.anchorMax = new Vector2(1f, concr.anchorMax.y);
-            concr.offsetMin = new Vector2(0f, concr.offsetMin.y); concr.offsetMax = new Vector2(0f, concr.offsetMax.y);
+            var contentRt = (RectTransform)content.transform;
+            RememberRect(contentRt);
+            contentRt.anchorMin = new Vector2(0f, contentRt.anchorMin.y); contentRt.anchorMax = new Vector2(1f, contentRt.anchorMax.y);
+            contentRt.offsetMin = new Vector2(0f, contentRt.offsetMin.y); contentRt.offsetMax = new Vector2(0f, contentRt.offsetMax.y);
             // The net result pins the content to the column's top edge at full width, so rows
             // stack down from the list top.
-            concr.anchorMin = new Vector2(0f, 1f); concr.anchorMax = new Vector2(1f, 1f);
-            concr.pivot = new Vector2(0.5f, 1f);
-            concr.anchoredPosition = new Vector2(0f, 0f);
-            concr.sizeDelta = new Vector2(0f, concr.sizeDelta.y);
+            contentRt.anchorMin = new Vector2(0f, 1f); contentRt.anchorMax = new Vector2(1f, 1f);
+            contentRt.pivot = new Vector2(0.5f, 1f);
+            contentRt.anchoredPosition = new Vector2(0f, 0f);
+            contentRt.sizeDelta = new Vector2(0f, contentRt.sizeDelta.y);
             var listLayout = content.GetComponent<VerticalLayoutGroup>();
             if (listLayout != null)
             {
@@ -567,20 +567,20 @@ namespace ValhallaMenuCompanion
                 Invisible(selectBtn.GetComponent<Image>());
                 NoTransition(selectBtn);
                 Plate(rect, "BtnDark", 48, false);
-                var arrow = selectBtn.GetComponentInChildren<Text>(true);
-                if (arrow != null)
+                var caption = selectBtn.GetComponentInChildren<Text>(true);
+                if (caption != null)
                 {
-                    Hide(arrow);
-                    Label(rect, "VMC_DL_SelectCaption", arrow.text, "CardTitle", 19f, Color.white, TextAlignmentOptions.Center)
+                    Hide(caption);
+                    Label(rect, "VMC_DL_SelectCaption", caption.text, "CardTitle", 19f, Color.white, TextAlignmentOptions.Center)
                         .rectTransform.Let(r => { r.anchorMin = Vector2.zero; r.anchorMax = Vector2.one; r.offsetMin = r.offsetMax = Vector2.zero; });
                 }
             }
 
             // Details column beside the list: a new card with a scroll viewport of section cards,
             // one per modifier bar, each a gilt heading over that bar's text.
-            float detailsX = -W / 2f + Margin + LeftW + 30f, detailsRight = W / 2f - Margin;
+            float detailsX = -W / 2f + Margin + LeftW + Gap, detailsRight = W / 2f - Margin;
             float detTop = top - 130f, detBottom = -H / 2f + 36f;
-            var details = NewChild("VMC_DL_Details", handlerT);
+            var details = NewChild("VMC_DL_Details", panelTransform);
             Place(details, (detailsX + detailsRight) / 2f, (detTop + detBottom) / 2f,
                 detailsRight - detailsX, detTop - detBottom);
             // A transparent Image gives the viewport a raycast target, so wheel and drag over
@@ -645,7 +645,7 @@ namespace ValhallaMenuCompanion
                     if (src == null) return;
                     src.fontSize = size; src.alignment = align; src.textWrappingMode = wrap; src.overflowMode = overflow;
                 });
-                ((Transform)src.rectTransform).SetParent(section, false);
+                src.rectTransform.SetParent(section, false);
                 // 13 design pixels at game scale, for example round(13 * 1.4) = 18.
                 src.fontSize = Mathf.Round(13f * scale);
                 src.alignment = TextAlignmentOptions.TopLeft;
@@ -656,7 +656,7 @@ namespace ValhallaMenuCompanion
             {
                 // Any source that is not TMP is treated as a legacy Text. It is hidden and copied
                 // into a new TMP body each frame.
-                var bar = (Text)(object)source;
+                var bar = (Text)source;
                 Hide(bar);
                 m.Source = bar;
                 m.Body = Label(section, "Body", bar.text, "PanelDesc", 14f, Color.white, TextAlignmentOptions.TopLeft);
@@ -692,10 +692,10 @@ namespace ValhallaMenuCompanion
             if (panel == null || rowsParent == null) return;
             // Drops rows whose toggle Unity has destroyed.
             rows.RemoveAll(r => r.Toggle == null);
-            float boxX = LeftW - 16f;
-            // With the constants, boxX = 224 and (224 - 164) / 2 = 30, which centres box, gap and
+            float rowW = LeftW - 16f;
+            // With the constants, rowW = 224 and (224 - 164) / 2 = 30, which centres box, gap and
             // name in the row. It never goes below 8 px, the list padding.
-            float boxLeft = Mathf.Max(8f, (boxX - (Box + BoxGap + NameW)) / 2f);
+            float boxLeft = Mathf.Max(8f, (rowW - (Box + BoxGap + NameW)) / 2f);
             foreach (Transform t in rowsParent)
             {
                 // The hit child marks a row as already boxed. Without this check, every Apply call
@@ -704,7 +704,7 @@ namespace ValhallaMenuCompanion
                 var toggle = t.GetComponentInChildren<Toggle>(true);
                 if (toggle == null) continue;
                 RememberRect((RectTransform)t);
-                ((RectTransform)t).sizeDelta = new Vector2(boxX, RowH);
+                ((RectTransform)t).sizeDelta = new Vector2(rowW, RowH);
                 var rowLayout = t.GetComponent<LayoutElement>();
                 if (rowLayout != null)
                 {
@@ -743,9 +743,9 @@ namespace ValhallaMenuCompanion
                     row.NameAlign = row.Name.alignment;
                     nr.anchorMin = nr.anchorMax = nr.pivot = new Vector2(0f, 0.5f);
                     // The name starts right of the box and gap (30 + 30 + 14 = 74) and fills the
-                    // row to 4 px short of boxX (146 px wide).
+                    // row to 4 px short of rowW (146 px wide).
                     nr.anchoredPosition = new Vector2(boxLeft + Box + BoxGap, 0f);
-                    nr.sizeDelta = new Vector2(boxX - (boxLeft + Box + BoxGap) - 4f, RowH);
+                    nr.sizeDelta = new Vector2(rowW - (boxLeft + Box + BoxGap) - 4f, RowH);
                     row.Name.alignment = TextAnchor.MiddleLeft;
                     row.NameColor = row.Name.color; row.NameSize = row.Name.fontSize; row.NameRaycast = row.Name.raycastTarget;
                     row.Name.fontSize = Mathf.RoundToInt(15f * scale);
@@ -763,10 +763,9 @@ namespace ValhallaMenuCompanion
                 hit.gameObject.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0f);
                 var btn = hit.gameObject.AddComponent<Button>();
                 btn.transition = Selectable.Transition.None;
-                var tg = toggle;
                 // A click on the row only ever turns the choice on, like picking from a list;
                 // turning it off is left to the toggle itself.
-                btn.onClick.AddListener(() => { if (tg != null && tg.interactable) tg.isOn = true; });
+                btn.onClick.AddListener(() => { if (toggle != null && toggle.interactable) toggle.isOn = true; });
                 row.Hit = hit.gameObject;
                 created.Add(hit.gameObject);
                 rows.Add(row);
