@@ -190,17 +190,7 @@ namespace ValhallaMenuCompanion
                 string path = Path.Combine(dataFolder, Path.GetFileName(tooltipsFile.Value ?? "item_tooltips.txt"));
                 if (!File.Exists(path))
                 {
-                    File.WriteAllText(path,
-                        "# Extra item tooltip text for Valhalla Menu Companion.\n" +
-                        "# Format:   ItemPrefabName = text\n" +
-                        "# The key is the item's prefab name (SwordIron, ArmorBronzeChest, ...) or its name token\n" +
-                        "# ($item_sword_iron). Keys are not case-sensitive. Use \\n for a line break.\n" +
-                        "# Repeating a key adds another line; with [Tooltips] MultipleLines = Random one of them is shown\n" +
-                        "# per hover instead (each once before any repeats). Valheim rich text works: <b>, <i>, <color=#hex>.\n" +
-                        "# The text is added at the bottom of the tooltip in [Tooltips] TextColor.\n" +
-                        "#\n" +
-                        "# SwordIron = Forged in the fires of the north.\n" +
-                        "# SwordIron = <i>Favoured by the jarls of the north.</i>\n");
+                    File.WriteAllText(path, TooltipFile.Template);
                     Logger.LogInfo("Tooltips: created a commented example file at " + path + ".");
                 }
                 FileInfo info = new FileInfo(path);
@@ -258,16 +248,7 @@ namespace ValhallaMenuCompanion
                     // The image folder may not exist yet. CreateDirectory does nothing when it
                     // does.
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
-                    File.WriteAllText(path,
-                        "# Captions for your loading-screen images.\n" +
-                        "# Format:   image file name = caption text\n" +
-                        "# The name may be written with or without its extension (sunset.png or sunset) and may contain spaces.\n" +
-                        "# A line starting with * gives the caption for every image that has no line of its own.\n" +
-                        "# Use \\n for a line break. Valheim rich text works: <b>, <i>, <size=80%>, <color=#hex>.\n" +
-                        "# Lines starting with # are comments. Position, size and colour are in the [LoadingScreen] settings.\n" +
-                        "#\n" +
-                        "# sunset.png = <b>Sunset over the Meadows</b>\\n<size=75%>Screenshot by Ragnar</size>\n" +
-                        "# * = My Valheim Server\n");
+                    File.WriteAllText(path, CaptionFile.Template);
                     Logger.LogInfo("Loading screen: created a commented example captions file at " + path + ".");
                 }
                 FileInfo info = new FileInfo(path);

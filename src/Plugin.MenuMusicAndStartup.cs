@@ -191,14 +191,7 @@ namespace ValhallaMenuCompanion
                 // start_times.txt next to the songs (reloaded when it changes).
                 string timesPath = Path.Combine(folder, "start_times.txt");
                 if (!File.Exists(timesPath))
-                    File.WriteAllText(timesPath,
-                        "# Where each main-menu song starts playing the first time (it always loops from the very beginning).\n"
-                        + "# Format:   song file name = seconds   or   = minutes:seconds\n"
-                        + "# The name may be written with or without its extension. Songs without a line use\n"
-                        + "# [MenuMusic] StartSeconds.\n"
-                        + "#\n"
-                        + "# my_theme.ogg = 42\n"
-                        + "# Long Ballad = 1:23\n");
+                    File.WriteAllText(timesPath, MusicStartTimes.Template);
                 FileInfo timesInfo = new FileInfo(timesPath);
                 // The file is parsed again only when its path, last write time or length differs
                 // from the last successful load.
@@ -634,7 +627,7 @@ namespace ValhallaMenuCompanion
 
         private void ApplyPatches()
         {
-            harmony = new Harmony("valhalla.menu.companion.patches");
+            harmony = new Harmony(PluginGuid + ".patches");
             // Each patch class is applied on its own, so one failing hook leaves the others in
             // place.
             foreach (Type patchClass in PatchClasses)
@@ -690,7 +683,7 @@ namespace ValhallaMenuCompanion
             TrySubscribeBeforeCanvasRender();
             try { ApplyPatches(); }
             catch (Exception exc) { Logger.LogWarning("Harmony patch initialization failed: " + exc.Message); }
-            Logger.LogInfo("Valhalla Menu Companion v2.0.1 build " + BuildId()
+            Logger.LogInfo(PluginName + " v" + PluginVersion + " build " + BuildId()
                 + ": native SeneaL rules, quick-connect, logo, server status, loading screens, item tooltips, Deathlink window.");
         }
 
