@@ -397,8 +397,7 @@ namespace ValhallaMenuCompanion
             }
             if (request != null)
             {
-                object operation = sendRequestMethod.Invoke(request, null);
-                AsyncOperation async = operation as AsyncOperation;
+                AsyncOperation async = sendRequestMethod.Invoke(request, null) as AsyncOperation;
                 // If SendWebRequest returns no AsyncOperation, nothing is awaited and the result
                 // is read right away.
                 if (async != null)

@@ -471,11 +471,11 @@ public sealed partial class Plugin : BaseUnityPlugin
             }
             // Reset before the search, because a re-run of Prepare may pick a different overload.
             tooltipAppendingArg = -1;
-            var ps2 = best.GetParameters();
-            for (int i = 0; i < ps2.Length; i++)
-                if (ps2[i].ParameterType == typeof(bool) && ps2[i].Name == "appending")
+            var bestParameters = best.GetParameters();
+            for (int i = 0; i < bestParameters.Length; i++)
+                if (bestParameters[i].ParameterType == typeof(bool) && bestParameters[i].Name == "appending")
                     tooltipAppendingArg = i;
-            Log("Tooltips: hooked ItemData.GetTooltip (" + ps2.Length + " args); entries=" +
+            Log("Tooltips: hooked ItemData.GetTooltip (" + bestParameters.Length + " args); entries=" +
                 itemTooltipText.Count + ".");
             return true;
         }

@@ -18,7 +18,6 @@ namespace ValhallaMenuCompanion
     using System.Text;
     using System.Collections.Concurrent;
     using System.Linq;
-    using IO = global::System.IO;
 
 public sealed partial class Plugin : BaseUnityPlugin {
 

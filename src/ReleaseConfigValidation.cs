@@ -83,12 +83,12 @@ internal struct LegacyUpgrade
         return string.Equals((v ?? string.Empty).Trim(), "true", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static string Get(Dictionary<string, Dictionary<string, string>> s, string section, string key)
+    private static string Get(Dictionary<string, Dictionary<string, string>> sections, string section, string key)
     {
         Dictionary<string, string> values;
         string value;
         // Null means the section or the key is absent. This is different from an empty value.
-        if (!s.TryGetValue(section, out values) || !values.TryGetValue(key, out value)) return null;
+        if (!sections.TryGetValue(section, out values) || !values.TryGetValue(key, out value)) return null;
         return value;
     }
 
